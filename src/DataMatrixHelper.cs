@@ -403,7 +403,7 @@ namespace DMHelperPlugin
         [Category("処理経過画像の保存について"),
 Description("処理経過画像の保存先を選択できます。"),
 DisplayName("保存先")]
-        [System.Drawing.Design.Editor(
+        [System.ComponentModel.Editor(
              typeof(MyFolderNameEditor),
              typeof(UITypeEditor)), Browsable(false)]
         public string intermediateImageSavePath
