@@ -1289,11 +1289,11 @@ DisplayName("保存先")]
                     return;
                 }
 
-                // Both paths are made absolute. The root gets a trailing backslash, so the root
+                // Both paths are made absolute. The root gets a trailing separator, so the root
                 // itself and a sibling such as "DataMatrixHelperPluginX" fail the prefix test. A
                 // folder the user chose elsewhere is never touched.
                 var fullPath = Path.GetFullPath(path).TrimEnd('\\');
-                var rootPath = Path.GetFullPath(IntermediateRootPath).TrimEnd('\\') + "\\";
+                var rootPath = Path.GetFullPath(IntermediateRootPath).TrimEnd('\\') + Path.DirectorySeparatorChar;
                 if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
@@ -1308,7 +1308,7 @@ DisplayName("保存先")]
                     Directory.Delete(fullPath);
                 }
 
-                var rootDir = rootPath.TrimEnd('\\');
+                var rootDir = rootPath.TrimEnd('\\', Path.DirectorySeparatorChar);
                 if (Directory.Exists(rootDir) && Directory.GetFileSystemEntries(rootDir).Length == 0)
                 {
                     Directory.Delete(rootDir);
