@@ -37,10 +37,11 @@ namespace FVIL.Forms
             set
             {
                 picture = new Bitmap(value.Width, value.Height);
+                int elementBytes = value.Pixels.Length / Math.Max(1, value.Width * value.Height);
                 for (int y = 0; y < value.Height; y++)
                     for (int x = 0; x < value.Width; x++)
                     {
-                        int v = value.Pixels[(y * value.Width + x) * value.Pixels.Length / Math.Max(1, value.Width * value.Height)];
+                        int v = value.Pixels[(y * value.Width + x) * elementBytes];
                         if (value.ImageType == ImageType.BIN) v = v != 0 ? 255 : 0;
                         picture.SetPixel(x, y, Color.FromArgb(v, v, v));
                     }
