@@ -600,11 +600,12 @@ DisplayName("保存先")]
                 Tuple<List<int>, List<int>> Result_DecAndUndec = DM_EXE(this.srcImage, ref hdm);
 
                 // The result object wraps the same handle that MakeDMoverlay queries next, so the
-                // handle must stay alive through both.
+                // handle must stay alive through both. It is published only after the queries
+                // succeed, as a failed run disposes the handle.
                 CFviDMResult Result = new CFviDMResult(hdm, false);
 
-                DataOut[0].Data = Result;
                 List<string> res = MakeDMoverlay(this.srcImage, hdm, Result_DecAndUndec);
+                DataOut[0].Data = Result;
                 this.DataOut[1].Data = res;
                 // Setting the local to Zero stops the finally block from disposing the handle that
                 // Result now holds. Only failed runs dispose it.

@@ -159,9 +159,13 @@ namespace DMHelperPlugin
                     for (int i = 0; i < txt.Length; i++)
                     {
                         txt[i] = item.SubItems[i].Text;
+                        if (txt[i].IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
+                        {
+                            txt[i] = "\"" + txt[i].Replace("\"", "\"\"") + "\"";
+                        }
                     }
-                    // Each row becomes one line with its cells in column order; no header line is
-                    // written.
+                    // Each row becomes one line with its cells in column order; a cell holding a
+                    // comma, quote or line break is quoted. No header line is written.
                     sw.WriteLine(String.Join(",", txt));
                 }
             }
