@@ -37,7 +37,7 @@ namespace FVIL.Forms
             set
             {
                 picture = new Bitmap(value.Width, value.Height);
-                int elementBytes = value.Pixels.Length / Math.Max(1, value.Width * value.Height);
+                int elementBytes = value.ElementBytes;
                 for (int y = 0; y < value.Height; y++)
                     for (int x = 0; x < value.Width; x++)
                     {

@@ -70,6 +70,9 @@ namespace FVIL.Data
         public byte[] Pixels { get; private set; }
         public Rectangle Window { get; set; }
 
+        /// <summary>Bytes that one pixel takes in Pixels.</summary>
+        internal int ElementBytes { get { return Pixels.Length / Math.Max(1, Width * Height); } }
+
         public CFviImage() : this(0, 0, ImageType.UC8, 1) { }
 
         public CFviImage(int width, int height, ImageType type, int channel)
@@ -99,7 +102,7 @@ namespace FVIL.Data
         {
             Rectangle part = Rectangle.Intersect(Window, new Rectangle(0, 0, Width, Height));
             var child = new CFviImage(part.Width, part.Height, ImageType, Channel);
-            int elementBytes = Pixels.Length / Math.Max(1, Width * Height);
+            int elementBytes = ElementBytes;
             int rowBytes = part.Width * elementBytes;
             for (int y = 0; y < part.Height; y++)
                 Array.Copy(Pixels, ((part.Y + y) * Width + part.X) * elementBytes, child.Pixels, y * rowBytes, rowBytes);
