@@ -239,9 +239,9 @@ namespace DMHelperPlugin
             }
             // The handler is copied into a local first, so an unsubscribe between the null check
             // and the call cannot leave a null delegate to invoke.
-            EventHandler hander = ResultUpdated;
-            if (hander != null)
-                hander(this, EventArgs.Empty);
+            EventHandler handler = ResultUpdated;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
         }
 
         [Category("パラメータ"),
@@ -740,7 +740,7 @@ DisplayName("保存先")]
         private List<string> GetDMparam(ref FHANDLE hdm)
         {
             List<string> paramList = new List<string>();
-            int slantAlowance = 0;
+            int slantAllowance = 0;
             int sizeMin = 0;
             int sizeMax = 0;
             double cellwidthMin = 0;
@@ -752,11 +752,11 @@ DisplayName("保存先")]
             CFviTimeCounter cfviTimeCounter = new CFviTimeCounter();
             //直交ずれ許容量
             cfviTimeCounter.Start();
-            var retVal = api.fnFIE_dm_get_slant_allowance(hdm, ref slantAlowance);
+            var retVal = api.fnFIE_dm_get_slant_allowance(hdm, ref slantAllowance);
             var procTime = cfviTimeCounter.Stop();
 
             CheckError(retVal, "fnFIE_dm_get_slant_allowance", procTime);
-            paramList.Add($"SlantAllowance,{slantAlowance},");
+            paramList.Add($"SlantAllowance,{slantAllowance},");
 
             //シンボルサイズ
             cfviTimeCounter.Start();

@@ -107,7 +107,7 @@ namespace DMHelperPlugin
                 return;
             }
 
-            var rezult = m_Node.LastResult;
+            var result = m_Node.LastResult;
 
             // The finally block makes sure repainting resumes even if building a row throws.
             m_List.BeginUpdate();
@@ -121,9 +121,9 @@ namespace DMHelperPlugin
                 // One data object is reused, and CopyFrom overwrites its contents for each result.
                 var data = new CFviDMData();
 
-                for (int i = 0; i < rezult.Count; i++)
+                for (int i = 0; i < result.Count; i++)
                 {
-                    data.CopyFrom(rezult[i]);
+                    data.CopyFrom(result[i]);
                     
                     // Rows are numbered by their zero-based index in the result.
                     var item = new ListViewItem(i.ToString());
