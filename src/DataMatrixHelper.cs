@@ -234,8 +234,6 @@ namespace DMHelperPlugin
             if (src != null)
             {
                 clippedAreaForStatisticsCtrl = src.Window;
-                int tx = clippedAreaForStatisticsCtrl.X;
-                int ty = clippedAreaForStatisticsCtrl.Y;
             }
             // The handler is copied into a local first, so an unsubscribe between the null check
             // and the call cannot leave a null delegate to invoke.
@@ -1075,7 +1073,7 @@ DisplayName("保存先")]
                 {
                     // Library errors from this code's queries are shown and then rethrown, which
                     // stops processing of the remaining codes.
-                    MessageBox.Show(ex.Message.ToString());
+                    MessageBox.Show(ex.Message);
                     throw;
                 }
             }
@@ -1087,7 +1085,7 @@ DisplayName("保存先")]
         /// </summary>
         private double SearchMinX(FMATRIX_PTR matrix)
         {
-            double minX = (double)matrix[0, 0];
+            double minX = matrix[0, 0];
             for (int i = 1; i < 4; i++)
             {
                 if (minX > matrix[0, i]) minX = matrix[0, i];
@@ -1097,7 +1095,7 @@ DisplayName("保存先")]
         }
         private double SearchMaxY(FMATRIX_PTR matrix)
         {
-            double maxY = (double)matrix[1, 0];
+            double maxY = matrix[1, 0];
             for (int i = 1; i < 4; i++)
             {
                 if (maxY < matrix[1, i]) maxY = matrix[1, i];
