@@ -188,12 +188,12 @@ namespace DMHelperPlugin
         {
             public int errorCode { get; set; }
             public string functionName { get; set; }
-            public double DM_EXEprocessTime { get; set; }
-            public FunctionLog(int errorCode, string functionName, double DM_EXEprocessTime)
+            public double processTime { get; set; }
+            public FunctionLog(int errorCode, string functionName, double processTime)
             {
                 this.errorCode = errorCode;
                 this.functionName = functionName;
-                this.DM_EXEprocessTime = DM_EXEprocessTime;
+                this.processTime = processTime;
             }
         }
 

@@ -74,7 +74,7 @@ namespace DMHelperPlugin
             m_Log.Columns.Add("処理時間[ms]", 100, HorizontalAlignment.Right);
             foreach (var log in node.functionLogList)
             {
-                m_Log.Items.Add(new ListViewItem(new[] { log.functionName, log.errorCode.ToString(), log.DM_EXEprocessTime.ToString("0.000") }));
+                m_Log.Items.Add(new ListViewItem(new[] { log.functionName, log.errorCode.ToString(), log.processTime.ToString("0.000") }));
             }
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };
